@@ -310,10 +310,7 @@ namespace Qualevex.AgilentPump1200
         {
             try
             {
-                // The pump's own limit is always 20.0 whatever MaxAllowablePressure holds. The
-                // overpressure check in UpdateDevice is the only place that uses the configured
-                // maximum.
-                _pump.MaxPressure = 20.0;
+                _pump.MaxPressure = _params.MaxAllowablePressure;
             }
             catch (Exception e)
             {

@@ -179,7 +179,7 @@ namespace Qualevex.Agilent.Devices
                     if (option.Contains("ISO"))
                         return IPump_ENUMS.TYPES.ISOCRATIC;
                     else if (option.Contains("QUAT"))
-                        return IPump_ENUMS.TYPES.BINARY;
+                        return IPump_ENUMS.TYPES.QUATERNARY_PUMP;
                     else if (option.Contains("HPGR"))
                         return IPump_ENUMS.TYPES.HIGH_GRADIENT;
                 }
