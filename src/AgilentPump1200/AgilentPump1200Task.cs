@@ -82,8 +82,7 @@ namespace Qualevex.AgilentPump1200
 
         /// <summary>
         /// Polls flow, pressure, status and state into the params. With no pump it reports zero
-        /// flow and pressure and lost communication, though the state read further down still needs
-        /// a pump.
+        /// flow and pressure, lost communication and an off state.
         /// </summary>
         private void UpdateDevice()
         {
@@ -123,7 +122,7 @@ namespace Qualevex.AgilentPump1200
                 _errorOnLastUpdate = false;
 
                 // get the device state
-                currentState = _pump.State;
+                currentState = (_pump == null) ? Pump1200.PumpState_T.OFF : _pump.State;
 
                 // if the error status has been set then the current_status
                 // should be the error status.  we should raise an exception.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
+using Qualevex.Agilent.Devices;
 using Qualevex.BTIF;
 using Xunit;
 
@@ -71,10 +72,22 @@ namespace Qualevex.AgilentPump1200.Tests
         }
 
         [Fact]
-        public void UnknownModule_EndsInError()
+        public void UnknownModule_EndsInError_DisconnectedInstrumentIsReconnected_AndPollNeedsNoPump()
         {
             Harness h = new Harness("G9999A:T4");
             Harness.WaitFor(() => h.Status() == IPump_ENUMS.STATUS.ERROR);
+
+            string address = "localhost/off" + h.Name;
+            AgilentInstrument.GetInstrument(address, false).Disconnect();
+            Harness off = new Harness("G1311A:T4", "COM_PORT=" + address + "\n");
+            off.Pump.turn_on(1);
+            Harness.WaitFor(() => off.Status() == IPump_ENUMS.STATUS.STATUS_ON);
+
+            AgilentPump1200Params noPump = new AgilentPump1200Params();
+            AgilentPump1200Task task = new AgilentPump1200Task(noPump, h.Name);
+            task.Start();
+            Harness.WaitFor(() => !task.IsActive());
+            Assert.Equal(IPump_ENUMS.STATUS.STATUS_OFF, noPump.CurrentStatus);
         }
     }
 

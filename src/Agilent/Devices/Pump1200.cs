@@ -138,8 +138,8 @@ namespace Qualevex.Agilent.Devices
 
             _pumpIF = pumpIF;
 
-            // Called with a null module, this will throw before Reset gets a chance to reconnect.
-            CreateChannels();
+            // Without a module there are no channels yet; Reset tries to create the module again.
+            if (m != null) CreateChannels();
             
             Reset();
         }
@@ -393,6 +393,7 @@ namespace Qualevex.Agilent.Devices
                     }
                     if (!IsAnAgilentPumpSeries1200)
                     {
+                        _pumpStatus = Status_T.STATUS_ERROR;
                         throw new Exception("Agilent Pump is not recognized as isocratic (G1310), quaternary (G1311) or binary (G1312)");
                     }
                 }
@@ -487,9 +488,10 @@ namespace Qualevex.Agilent.Devices
                 throw new Exception("Could not open IN channel.");
             }
 
+            // The handler leaves the channel it replaces, so each event is handled once.
+            if (_evChannel != null) _evChannel.DataReceived -= new EventHandler<DataEventArgs>(_evChannel_DataReceived);
             _evChannel = _module.CreateChannel("EV");
-            // The handler is attached before opening, so no event is missed; each call adds one
-            // more subscription.
+            // The handler is attached before opening, so no event is missed.
             _evChannel.DataReceived += new EventHandler<DataEventArgs>(_evChannel_DataReceived);
             success = _evChannel.TryOpen(ReadMode.Event);
             if (!success)
