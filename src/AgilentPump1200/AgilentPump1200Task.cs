@@ -48,8 +48,8 @@ namespace Qualevex.AgilentPump1200
         {
             // Throws if the driver returns no pump, and on success copies its type into the params
             // so composition is only read or written for binary and quaternary pumps.
-            Instrument instrumentParams = AgilentInstrument.GetInstrument(_params.ComAddrStr,false);
-            _pump = Pump1200.Pump1200FromId(instrumentParams, _params.ComAddrStr, 
+            Instrument instrument = AgilentInstrument.GetInstrument(_params.ComAddrStr,false);
+            _pump = Pump1200.Pump1200FromId(instrument, _params.ComAddrStr, 
                                             _params.ModuleIdentifier, 
                                             _pumpIF);
             if (_pump == null)
