@@ -356,8 +356,7 @@ namespace Qualevex.AgilentPump1200
 
         private void Log(string msg)
         {
-            string tempString = "AgilentPump1200Task :" + msg;
-            _pumpIF.log_msg(tempString, 0);
+            _pumpIF.log_msg("AgilentPump1200Task :" + msg, 0);
         }
     }
 }

@@ -220,19 +220,18 @@ namespace Qualevex.Agilent.Devices
                 // 60, 40, 0, because the break leaves later channels at 0. Negative values become
                 // 0, and values are truncated to two decimals.
                 double availableComposition = 100.0;
-                List<double> input = value;
                 List<double> adjusted = new List<double> { 0.0, 0.0, 0.0 };
                 
                 for (int i = 0; i < 3; i++)
                 {
-                    if(input[i] < 0) {
+                    if(value[i] < 0) {
                         adjusted[i] = 0;
                         continue;
                     }
 
-                    if(input[i] <= availableComposition) {
-                        adjusted[i] = System.Math.Truncate(input[i] * 100)/100;
-                        availableComposition -= input[i];
+                    if(value[i] <= availableComposition) {
+                        adjusted[i] = System.Math.Truncate(value[i] * 100)/100;
+                        availableComposition -= value[i];
                         if(availableComposition < 0) {
                             availableComposition = 0;
                         }
@@ -302,12 +301,10 @@ namespace Qualevex.Agilent.Devices
         {
             get
             {
-                bool _isOn;
                 double resp = WriteAndGetDoubleResponse("ACT:PUMP", false);
                 // STANDBY counts as on as well as ON, because the raw state is compared with the
                 // PumpState_T ordinals.
-                _isOn = (resp == (int)PumpState_T.ON || resp == (int)PumpState_T.STANDBY);
-                return _isOn;
+                return resp == (int)PumpState_T.ON || resp == (int)PumpState_T.STANDBY;
             }
             set
             {
