@@ -263,7 +263,7 @@ namespace Qualevex.Agilent.Devices
                     for (int i = 0; i < 2; i++)
                     {
                         // The sign is dropped, so a negative request sends its absolute value but
-                        // still switches the pump to 2 in the finally block.
+                        // still switches the pump to STANDBY in the finally block.
                         resp = WriteAndGetResponse("FLOW " + Math.Abs(value));
                         if (resp.StartsWith("RA "))
                         {
@@ -278,9 +278,9 @@ namespace Qualevex.Agilent.Devices
                 }
                 finally
                 {
-                    // The pump is switched on or off even if setting the flow failed: 1 for a
-                    // positive flow, 2 when the flow is zero or below.
-                    WriteAndGetResponse("PUMP " + ((value <= 0) ? 2 : 1));
+                    // The pump is switched on or off even if setting the flow failed: ON for a
+                    // positive flow, STANDBY when the flow is zero or below.
+                    WriteAndGetResponse("PUMP " + (int)((value <= 0) ? PumpState_T.STANDBY : PumpState_T.ON));
                 }
             }
         }
@@ -308,7 +308,7 @@ namespace Qualevex.Agilent.Devices
             }
             set
             {
-                WriteAndGetResponse("PUMP " + (value ? 1 : 2));
+                WriteAndGetResponse("PUMP " + (int)(value ? PumpState_T.ON : PumpState_T.STANDBY));
             }
         }
 
@@ -341,9 +341,9 @@ namespace Qualevex.Agilent.Devices
             // Stop pumping, discarding any buffered requests   
             try
             {
-                // PUMP 0 differs from the 2 used for off elsewhere; exceptions are swallowed, but
-                // a failure still marks communication as lost.
-                WriteAndGetResponse("PUMP 0");
+                // OFF differs from the STANDBY used for off elsewhere; exceptions are swallowed,
+                // but a failure still marks communication as lost.
+                WriteAndGetResponse("PUMP " + (int)PumpState_T.OFF);
             }
             catch
             { }
