@@ -186,7 +186,7 @@ namespace Qualevex.AgilentPump1200.Tests
             h.Pump.set_cmd_flow_rate(3);
             Harness.WaitFor(() => h.Status() == IPump_ENUMS.STATUS.ERROR);
             Assert.Equal("RA 0000 FLOW 0", h.AskPump("FLOW?"));
-            Assert.Contains("maximum pump pressure of 20 MPa exceeded", h.Log());
+            Harness.WaitFor(() => h.Log().Contains("maximum pump pressure of 20 MPa exceeded"));
 
             h.Pump.reset_pump();
             h.Pump.turn_on(1);
@@ -194,7 +194,7 @@ namespace Qualevex.AgilentPump1200.Tests
 
             h.Pump.set_cmd_flow_rate(3);
             Harness.WaitFor(() => h.Status() == IPump_ENUMS.STATUS.ERROR);
-            Assert.Contains("Error code is 2014", h.Log());
+            Harness.WaitFor(() => h.Log().Contains("Error code is 2014"));
         }
     }
 }
